@@ -140,7 +140,7 @@ namespace ZenveFen
             try
             {
                 var info = await System.Threading.Tasks.Task.Run(() => LicenseManager.GetLicenseInfo());
-                if (info.Status == LicenseStatus.ActiveLicense)
+                if (info.Status == LicenseStatus.ActiveSubscription)
                 {
                     _pollTimer.Stop();
                     SetStatus("🎉 Congratulations! Payment confirmed. ZenveFen license activated successfully!", "#10B981");

@@ -410,7 +410,7 @@ namespace ZenveFen
         private static async Task HandleGetBanners(HttpListenerResponse res)
         {
             var banners = BannerStore.GetAllBanners();
-            var (totalImp, totalClk, ctr, clkToday, impToday) = BannerStore.GetAnalyticsSummary();
+            var (totalImp, totalClk, ctr, activeCount, totalCount) = BannerStore.GetAnalyticsSummary();
             var response = new
             {
                 banners = banners,
@@ -419,8 +419,8 @@ namespace ZenveFen
                     totalImpressions = totalImp,
                     totalClicks = totalClk,
                     ctr = ctr,
-                    clicksToday = clkToday,
-                    impressionsToday = impToday
+                    activeBanners = activeCount,
+                    totalBanners = totalCount
                 },
                 interval = BannerStore.CarouselIntervalSeconds,
                 broadcast = BannerStore.BroadcastMessage

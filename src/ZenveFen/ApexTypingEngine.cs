@@ -31,8 +31,9 @@ public sealed class ApexTypingEngine : ITeluguTypingEngine
 
     public TypingResult SelectWord(string teluguUnicode) => TypingResult.None;
 
-    public TypingResult ProcessKey(char key, bool isShiftDown)
+    public TypingResult ProcessKey(char key, bool shift)
     {
+        bool isShiftDown = shift;
         // 1) H = conjunct link key / Shift+H = virama
         if (IsLinkKey(key, isShiftDown))
         {

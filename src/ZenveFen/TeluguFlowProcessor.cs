@@ -41,13 +41,13 @@ public sealed class TeluguFlowProcessor
                 var hot = engine.GetHotstring(sfx);
                 if (hot != null)
                 {
-                    int backspaces = hot.Value.TypedBackspaces;
+                    int backspaces = hot.Value.Backspaces;
                     if (backspaces > sb.Length) backspaces = sb.Length;
                     if (backspaces > 0)
                     {
                         sb.Remove(sb.Length - backspaces, backspaces);
                     }
-                    sb.Append(hot.Value.GlyphOutput);
+                    sb.Append(hot.Value.Text);
                     break;
                 }
             }

@@ -1,0 +1,56 @@
+using System.Net;
+using System.Text.Json;
+using Xunit;
+
+namespace ZenveFen.Tests;
+
+[Collection("admin server")]
+public class AdminServerTests
+{
+    private static readonly HttpClient Http = StartServer();
+
+    private static HttpClient StartServer()
+    {
+        AdminServer.Start(TestEnvironment.FreePort());
+        return new HttpClient { BaseAddress = new Uri($"http://localhost:{AdminServer.Port}/") };
+    }
+
+    private static HttpRequestMessage WithKey(HttpMethod method, string path, object? body = null)
+    {
+        var req = new HttpRequestMessage(method, path);
+        req.Headers.Add("X-Admin-Key", TestEnvironment.AdminKey);
+        if (body != null) req.Content = Json(body);
+        return req;
+    }
+
+    // Browsers send a Content-Length; AdminServer reads the body by it.
+    private static StringContent Json(object body) => new(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
+
+    [Fact]
+    public async Task BannerIsAddedListedAndDeletedWithTheAdminKey()
+    {
+        var add = await Http.SendAsync(WithKey(HttpMethod.Post, "api/banners", new { title = "Fonts", imageUrl = "Banners/banner1.jpg", targetUrl = "https://example.org" }));
+        Assert.Equal(HttpStatusCode.OK, add.StatusCode);
+        using var added = JsonDocument.Parse(await add.Content.ReadAsStringAsync());
+        string id = added.RootElement.GetProperty("banner").GetProperty("id").GetString()!;
+
+        using var list = JsonDocument.Parse(await Http.GetStringAsync("api/banners"));
+        Assert.Contains(list.RootElement.GetProperty("banners").EnumerateArray(), b => b.GetProperty("id").GetString() == id && b.GetProperty("title").GetString() == "Fonts");
+        Assert.Equal(BannerStore.GetAllBanners().Count, list.RootElement.GetProperty("analytics").GetProperty("totalBanners").GetInt32());
+
+        var delete = await Http.SendAsync(WithKey(HttpMethod.Delete, "api/banners/" + id));
+        Assert.Contains("true", await delete.Content.ReadAsStringAsync());
+        Assert.Null(BannerStore.GetById(id));
+    }
+
+    [Fact]
+    public async Task WritesWithoutTheAdminKeyAreRefused()
+    {
+        var add = await Http.PostAsync("api/banners", Json(new { title = "x", imageUrl = "y" }));
+        Assert.Equal(HttpStatusCode.Unauthorized, add.StatusCode);
+
+        var broadcast = new HttpRequestMessage(HttpMethod.Post, "api/system/broadcast") { Content = Json(new { message = "hi" }) };
+        broadcast.Headers.Add("X-Admin-Key", "wrong");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Http.SendAsync(broadcast)).StatusCode);
+    }
+}
