@@ -53,4 +53,28 @@ public class AdminServerTests
         broadcast.Headers.Add("X-Admin-Key", "wrong");
         Assert.Equal(HttpStatusCode.Unauthorized, (await Http.SendAsync(broadcast)).StatusCode);
     }
+
+    [Theory]
+    [InlineData("admin", "text/html", "X-Admin-Key")]
+    [InlineData("voice", "text/html", VoiceTypingService.VoiceStudioTitle)]
+    [InlineData("favicon.ico", "image/x-icon", null)]
+    public async Task PagesAndArtAreServed(string path, string contentType, string? contains)
+    {
+        var res = await Http.GetAsync(path);
+        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+        Assert.StartsWith(contentType, res.Content.Headers.ContentType!.ToString());
+        if (contains != null) Assert.Contains(contains, await res.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task VoiceInjectAndCopyRefuseEmptyText()
+    {
+        foreach (var path in new[] { "api/voice/inject", "api/voice/copy" })
+        {
+            var res = await Http.PostAsync(path, Json(new { text = " ", layout = "dtp" }));
+            Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+            using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
+            Assert.False(doc.RootElement.GetProperty("success").GetBoolean());
+        }
+    }
 }
