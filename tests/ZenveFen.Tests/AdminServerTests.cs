@@ -4,7 +4,6 @@ using Xunit;
 
 namespace ZenveFen.Tests;
 
-[Collection("admin server")]
 public class AdminServerTests
 {
     private static readonly HttpClient Http = StartServer();

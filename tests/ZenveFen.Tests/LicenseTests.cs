@@ -2,7 +2,6 @@ using Xunit;
 
 namespace ZenveFen.Tests;
 
-[Collection("web service")]
 public class LicenseTests
 {
     [Fact]

@@ -2,6 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
+// Tests share the process environment, the admin server and the banner store.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZenveFen.Tests;
 
 /// <summary>
