@@ -77,7 +77,6 @@ public static class VoiceTypingService
         try
         {
             string output = ConvertForLayout(text, layout);
-            if (IsLegacy(layout)) output = InputInjector.NormalizeLegacyText(output);
             if (!OpenClipboard(IntPtr.Zero)) return false;
             try
             {
