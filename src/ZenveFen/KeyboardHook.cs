@@ -143,8 +143,9 @@ public sealed class KeyboardHook : IDisposable
     {
         if (IsDown(VK_CONTROL) || IsDown(VK_MENU) || IsDown(VK_LWIN) || IsDown(VK_RWIN)) return false;
 
-        // Photoshop's tool shortcuts keep working while it is not editing text.
-        if (IsPhotoshopNonTextToolKey(vk) && PhotoshopDetector.IsPhotoshopActive() && !PhotoshopDetector.IsPhotoshopTextEditing())
+        // Photoshop's tool shortcuts keep working while it is not editing text
+        // (IsPhotoshopTextEditing without looking the foreground process up twice).
+        if (IsPhotoshopNonTextToolKey(vk) && PhotoshopDetector.IsPhotoshopActive() && !PhotoshopDetector.IsControlInputFocused())
             return false;
 
         TypingResult result;
