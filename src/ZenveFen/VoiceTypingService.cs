@@ -38,7 +38,7 @@ public static class VoiceTypingService
     [DllImport("kernel32.dll")] private static extern bool GlobalUnlock(IntPtr hMem);
 
     private static string ConvertForLayout(string text, string layout) =>
-        string.Equals(layout, "dtp", StringComparison.OrdinalIgnoreCase) ? Telugu7Encoder.Convert(text) : text;
+        IsLegacy(layout) ? Telugu7Encoder.Convert(text) : text;
 
     private static bool IsLegacy(string layout) => string.Equals(layout, "dtp", StringComparison.OrdinalIgnoreCase);
 
