@@ -13,7 +13,7 @@ namespace ZenveFen
         {
             base.OnStartup(e);
 
-            if (!LicenseManager.IsUsableLocalFast())
+            if (!LicenseManager.IsUsable())
             {
                 var activation = new ActivationWindow();
                 activation.ShowDialog();

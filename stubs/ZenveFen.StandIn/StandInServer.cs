@@ -1,6 +1,7 @@
 // STAND-IN: a small local replacement for ZenveFen's web service at TD_API_BASE_URL, which
-// can't be had here. The licence part grants nothing, ever: verify answers "unregistered",
-// activation and trial registration are refused, and the payment page answers unpaid. The
+// can't be had here. The licence part grants nothing, ever: verify, activation and trial
+// registration are refused (so LicenseManager keeps to its local licence and trial rules),
+// and the payment page answers unpaid. The
 // banner portal and update feed serve banners.json and update.json from the data folder.
 using System.Net;
 using System.Text;
@@ -49,8 +50,6 @@ public sealed class StandInServer : IDisposable
             switch (req.HttpMethod, path)
             {
                 case ("GET", "/api/license/verify"):
-                    Send(res, 200, "application/json", JsonSerializer.Serialize(new { status = "unregistered", valid = false }));
-                    break;
                 case ("POST", "/api/license/activate"):
                 case ("POST", "/api/trial/register"):
                     Send(res, 403, "application/json", JsonSerializer.Serialize(new { error = "This stand-in grants no licence or trial." }));

@@ -20,7 +20,7 @@ public class LicenseTests
 
         Assert.Equal(LicenseStatus.ActiveTrial, info.Status);
         Assert.Equal(7, info.DaysRemaining);
-        Assert.True(LicenseManager.IsUsableLocalFast());
+        Assert.True(LicenseManager.IsUsable());
     }
 
     [Fact]

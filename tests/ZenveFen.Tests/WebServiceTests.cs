@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ZenveFen.StandIn;
 using Xunit;
 
@@ -74,12 +75,24 @@ public sealed class WebServiceTests : IDisposable
     }
 
     [Fact]
-    public void OnlineVerificationFallsBackToTheLocalTrialAndActivationIsRefused()
+    public void RefusedVerificationKeepsTheLocalTrialRulesAndActivationIsRefused()
     {
+        string trialFile = Path.Combine(TestEnvironment.AppDataFolder, "trial.dat");
+        File.Delete(trialFile);
+        Assert.Equal(LicenseStatus.Unlicensed, LicenseManager.GetLicenseInfo().Status);
+        Assert.False(LicenseManager.IsUsable());
+
         Assert.True(LicenseManager.StartTrial(out _));
         var info = LicenseManager.GetLicenseInfo();
         Assert.Equal(LicenseStatus.ActiveTrial, info.Status);
-        Assert.StartsWith("Free trial active", info.Message);
+        Assert.Equal(7, info.DaysRemaining);
+
+        // A trial last seen three hours from now: the clock was set back.
+        var trial = JsonNode.Parse(File.ReadAllText(trialFile))!;
+        trial["LastSeen"] = DateTime.UtcNow.AddHours(3).ToString("O");
+        File.WriteAllText(trialFile, trial.ToJsonString());
+        Assert.Equal(LicenseStatus.TrialExpired, LicenseManager.GetLicenseInfo().Status);
+        Assert.False(LicenseManager.IsUsable());
 
         Assert.False(LicenseManager.Activate("TD-1234-5678-9ABC-DEF0", out _));
         Assert.False(File.Exists(Path.Combine(TestEnvironment.AppDataFolder, "license.lic")));
