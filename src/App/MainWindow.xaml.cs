@@ -26,6 +26,7 @@ namespace ZenveFen
         {
             InitializeComponent();
             LayoutBox.SelectedIndex = Math.Max(0, Array.IndexOf(AppSettings.Layouts, _settings.KeyboardLayout));
+            OutputBox.SelectedIndex = _settings.UnicodeOutput ? 1 : 0;
 
             Hook.IsPointInsideSuggestions = (x, y) => _suggestions.IsPointInside(x, y);
             Hook.KeyProcessed += () => Dispatcher.BeginInvoke(UpdateSuggestions);
@@ -53,9 +54,21 @@ namespace ZenveFen
         {
             string layout = AppSettings.Layouts[Math.Max(0, LayoutBox.SelectedIndex)];
             Hook.Engine = CreateEngine(layout);
+            Hook.Engine.IsLegacyOutput = !_settings.UnicodeOutput;
             _suggestions.Hide();
             if (_settings.KeyboardLayout == layout) return;
             _settings.KeyboardLayout = layout;
+            _settings.Save();
+        }
+
+        private void OutputBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            bool unicode = OutputBox.SelectedIndex == 1;
+            Hook.Engine.Reset();
+            Hook.Engine.IsLegacyOutput = !unicode;
+            _suggestions.Hide();
+            if (_settings.UnicodeOutput == unicode) return;
+            _settings.UnicodeOutput = unicode;
             _settings.Save();
         }
 
@@ -104,7 +117,6 @@ namespace ZenveFen
             _banners = BannerStore.GetActiveBanners();
             BroadcastText.Text = BannerStore.BroadcastMessage;
             BroadcastText.Visibility = string.IsNullOrWhiteSpace(BannerStore.BroadcastMessage) ? Visibility.Collapsed : Visibility.Visible;
-            _carousel.Interval = TimeSpan.FromSeconds(BannerStore.CarouselIntervalSeconds);
             _bannerIndex = -1;
             ShowNextBanner();
             _carousel.Start();
@@ -112,6 +124,7 @@ namespace ZenveFen
 
         private void ShowNextBanner()
         {
+            _carousel.Interval = TimeSpan.FromSeconds(BannerStore.CarouselIntervalSeconds);
             BannerPanel.Visibility = _banners.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             if (_banners.Count == 0) return;
 

@@ -13,6 +13,9 @@ public sealed class AppSettings
     /// <summary>"Smart", "Flow" or "Apex".</summary>
     public string KeyboardLayout { get; set; } = "Smart";
 
+    /// <summary>Output: false types Telugu7 legacy glyphs, true Telugu Unicode.</summary>
+    public bool UnicodeOutput { get; set; }
+
     public static AppSettings Load()
     {
         AppSettings settings;

@@ -19,7 +19,8 @@ public sealed class KeyboardHook : IDisposable
     private const int WM_LBUTTONDOWN = 0x0201, WM_RBUTTONDOWN = 0x0204;
     private const uint LLKHF_INJECTED = 0x10;
     private const int VK_BACK = 0x08, VK_TAB = 0x09, VK_RETURN = 0x0D, VK_SHIFT = 0x10, VK_CONTROL = 0x11,
-        VK_MENU = 0x12, VK_CAPITAL = 0x14, VK_SPACE = 0x20, VK_LEFT = 0x25, VK_DOWN = 0x28, VK_LWIN = 0x5B, VK_RWIN = 0x5C;
+        VK_MENU = 0x12, VK_CAPITAL = 0x14, VK_ESCAPE = 0x1B, VK_SPACE = 0x20, VK_PRIOR = 0x21, VK_DOWN = 0x28,
+        VK_INSERT = 0x2D, VK_DELETE = 0x2E, VK_LWIN = 0x5B, VK_RWIN = 0x5C, VK_LSHIFT = 0xA0, VK_RMENU = 0xA5;
     private static readonly TimeSpan WatchdogInterval = TimeSpan.FromSeconds(5);
 
     /// <summary>Photoshop's single-letter tool shortcuts, all but T (the Type tool).</summary>
@@ -141,7 +142,9 @@ public sealed class KeyboardHook : IDisposable
     /// <summary>Gives the key to the engine; true when its output was typed and the key is swallowed.</summary>
     private bool HandleKey(uint vk, uint scanCode)
     {
-        if (IsDown(VK_CONTROL) || IsDown(VK_MENU) || IsDown(VK_LWIN) || IsDown(VK_RWIN)) return false;
+        // Shift, Ctrl, Alt, Win and CapsLock alone keep the word; a shortcut with Ctrl, Alt or Win passes on and ends it.
+        if (vk is >= VK_SHIFT and <= VK_MENU or VK_CAPITAL or VK_LWIN or VK_RWIN or >= VK_LSHIFT and <= VK_RMENU) return false;
+        bool shortcut = IsDown(VK_CONTROL) || IsDown(VK_MENU) || IsDown(VK_LWIN) || IsDown(VK_RWIN);
 
         // Photoshop's tool shortcuts keep working while it is not editing text
         // (IsPhotoshopTextEditing without looking the foreground process up twice).
@@ -149,11 +152,11 @@ public sealed class KeyboardHook : IDisposable
             return false;
 
         TypingResult result;
-        if (vk == VK_BACK)
+        if (vk == VK_BACK && !shortcut)
         {
             result = Engine.ProcessBackspace();
         }
-        else if (vk is VK_SPACE or VK_RETURN or VK_TAB || (vk >= VK_LEFT && vk <= VK_DOWN))
+        else if (shortcut || vk is VK_SPACE or VK_RETURN or VK_TAB or VK_ESCAPE or VK_INSERT or VK_DELETE || (vk >= VK_PRIOR && vk <= VK_DOWN))
         {
             Engine.Reset();
             result = TypingResult.None;
@@ -166,7 +169,8 @@ public sealed class KeyboardHook : IDisposable
             if ((GetKeyState(VK_CAPITAL) & 1) != 0) state[VK_CAPITAL] = 0x01;
             var buffer = new StringBuilder(4);
             if (ToUnicode(vk, scanCode, state, buffer, buffer.Capacity, 4) != 1 || char.IsControl(buffer[0])) return false;
-            result = Engine.ProcessKey(buffer[0], shift);
+            // A letter's case tells Shift or CapsLock, as the Flow and Smart layouts read it.
+            result = Engine.ProcessKey(buffer[0], char.IsLetter(buffer[0]) ? char.IsUpper(buffer[0]) : shift);
         }
 
         if (result.Handled)

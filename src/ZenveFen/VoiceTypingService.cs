@@ -14,7 +14,7 @@ public static class VoiceTypingService
     public const string VoiceStudioTitle = "ZenveFen Voice Studio";
 
     private const uint GW_HWNDNEXT = 2;
-    private const int SW_RESTORE = 9;
+    private const int SW_RESTORE = 9, GWL_EXSTYLE = -20, WS_EX_TOPMOST = 0x0008;
     private const uint CF_UNICODETEXT = 13;
     private const uint GMEM_MOVEABLE = 0x0002;
     private const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002, SWP_NOACTIVATE = 0x0010;
@@ -26,6 +26,11 @@ public static class VoiceTypingService
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr hWnd);
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hWnd);
     [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+    [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr hWnd);
+    [DllImport("user32.dll")] private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
+    [DllImport("user32.dll")] private static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool fAttach);
+    [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
     [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc lpEnumFunc, IntPtr lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(IntPtr hWnd, StringBuilder text, int maxCount);
     [DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint flags);
@@ -52,14 +57,15 @@ public static class VoiceTypingService
             IntPtr target = Process.GetProcessesByName("Photoshop").Select(p => p.MainWindowHandle).FirstOrDefault(h => h != IntPtr.Zero);
             if (target == IntPtr.Zero)
             {
-                // The window just behind the voice studio's browser is the one the user worked in.
+                // The first plain window behind the voice studio's browser is the one the user worked in
+                // (topmost windows, such as MainWindow and a kept-on-top studio, and ZenveFen's own are skipped).
                 target = GetWindow(GetForegroundWindow(), GW_HWNDNEXT);
-                while (target != IntPtr.Zero && !IsWindowVisible(target)) target = GetWindow(target, GW_HWNDNEXT);
+                while (target != IntPtr.Zero && !IsWorkWindow(target)) target = GetWindow(target, GW_HWNDNEXT);
             }
             if (target == IntPtr.Zero) return false;
 
-            ShowWindow(target, SW_RESTORE);
-            SetForegroundWindow(target);
+            if (IsIconic(target)) ShowWindow(target, SW_RESTORE);
+            if (!BringToFront(target)) return false;
             Thread.Sleep(150);
             InputInjector.Type(0, output, IsLegacy(layout) ? TextInjectionMode.AnsiSendInput : TextInjectionMode.Unicode);
             return true;
@@ -68,6 +74,24 @@ public static class VoiceTypingService
         {
             return false;
         }
+    }
+
+    private static bool IsWorkWindow(IntPtr hWnd) =>
+        IsWindowVisible(hWnd) && (GetWindowLong(hWnd, GWL_EXSTYLE) & WS_EX_TOPMOST) == 0 &&
+        GetWindowThreadProcessId(hWnd, out uint processId) != 0 && processId != Environment.ProcessId;
+
+    /// <summary>
+    /// Windows lets a background process (the user clicked in the browser) take the foreground only
+    /// while its input is attached to the foreground window's thread. True when the target came to the front.
+    /// </summary>
+    private static bool BringToFront(IntPtr target)
+    {
+        uint ownThread = GetCurrentThreadId();
+        uint foregroundThread = GetWindowThreadProcessId(GetForegroundWindow(), out _);
+        bool attached = foregroundThread != ownThread && AttachThreadInput(ownThread, foregroundThread, true);
+        try { SetForegroundWindow(target); }
+        finally { if (attached) AttachThreadInput(ownThread, foregroundThread, false); }
+        return GetForegroundWindow() == target;
     }
 
     /// <summary>Puts the converted text on the Windows clipboard.</summary>

@@ -18,8 +18,8 @@ public class InputLayerTests
     {
         string file = Path.Combine(TestEnvironment.AppDataFolder, "settings.json");
 
-        new AppSettings { KeyboardLayout = "Apex" }.Save();
-        Assert.Equal("Apex", AppSettings.Load().KeyboardLayout);
+        new AppSettings { KeyboardLayout = "Apex", UnicodeOutput = true }.Save();
+        Assert.Equal(("Apex", true), (AppSettings.Load().KeyboardLayout, AppSettings.Load().UnicodeOutput));
 
         File.WriteAllText(file, "{\"KeyboardLayout\":\"Inscript\"}");
         Assert.Equal("Smart", AppSettings.Load().KeyboardLayout);

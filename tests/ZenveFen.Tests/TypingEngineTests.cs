@@ -74,6 +74,7 @@ public class TypingEngineTests
     {
         Assert.Equal(Legacy("క్కా"), Type(new ApexTypingEngine(), "jhje"));
         Assert.Equal(Legacy("గ్ని"), Type(new ApexTypingEngine(), "xrhl"));
+        Assert.Equal(Legacy("ఖ"), Type(new ApexTypingEngine(), "J")); // Shift+J or CapsLock+J
     }
 
     [Fact]
@@ -90,6 +91,10 @@ public class TypingEngineTests
         Assert.False(unicode.ProcessKey(' ').Handled);
         Assert.Equal("", unicode.CurrentBuffer);
         Assert.Equal("కఅ", Type(unicode, "a", screen));
+
+        // Home, Ctrl+Z and the like end the word: the next letter redraws nothing before the caret.
+        unicode.Reset();
+        Assert.Equal(0, unicode.ProcessKey('a').Backspaces);
     }
 
     [Fact]
