@@ -56,7 +56,7 @@ public class TypingEngineTests
     public void FlowProcessorGivesWhatTheFlowEngineTypes()
     {
         var processor = new TeluguFlowProcessor();
-        foreach (var keys in new[] { "ASfvtfTam", "gifn", "kfka", "rama kfrSna", "<{|" })
+        foreach (var keys in new[] { "ASfvtfTam", "gifn", "kfka", "rama kfrSna", "Zi", "<{|" })
         {
             var screen = new StringBuilder();
             var flow = new FlowTypingEngine();
