@@ -78,7 +78,7 @@ public sealed class WebServiceTests : IDisposable
     public void RefusedVerificationKeepsTheLocalTrialRulesAndActivationIsRefused()
     {
         string trialFile = Path.Combine(TestEnvironment.AppDataFolder, "trial.dat");
-        File.Delete(trialFile);
+        if (File.Exists(trialFile)) File.Delete(trialFile);
         Assert.Equal(LicenseStatus.Unlicensed, LicenseManager.GetLicenseInfo().Status);
         Assert.False(LicenseManager.IsUsable());
 
