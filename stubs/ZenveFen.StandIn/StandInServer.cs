@@ -1,8 +1,8 @@
 // STAND-IN: a small local replacement for ZenveFen's web service at TD_API_BASE_URL, which
 // can't be had here. The licence part grants nothing, ever: verify, activation and trial
 // registration are refused (so LicenseManager keeps to its local licence and trial rules),
-// and the payment page answers unpaid. The
-// banner portal and update feed serve banners.json and update.json from the data folder.
+// and the payment page answers unpaid. The banner portal and update feed serve banners.json
+// and update.json from the data folder.
 using System.Net;
 using System.Text;
 using System.Text.Json;

@@ -19,7 +19,8 @@ public class InputLayerTests
         string file = Path.Combine(TestEnvironment.AppDataFolder, "settings.json");
 
         new AppSettings { KeyboardLayout = "Apex", UnicodeOutput = true }.Save();
-        Assert.Equal(("Apex", true), (AppSettings.Load().KeyboardLayout, AppSettings.Load().UnicodeOutput));
+        var loaded = AppSettings.Load();
+        Assert.Equal(("Apex", true), (loaded.KeyboardLayout, loaded.UnicodeOutput));
 
         File.WriteAllText(file, "{\"KeyboardLayout\":\"Inscript\"}");
         Assert.Equal("Smart", AppSettings.Load().KeyboardLayout);
