@@ -54,7 +54,7 @@ namespace ZenveFen
             }
             catch
             {
-                install.Close(); // download failed: keep working with this version
+                install.Close(); // download failed or the installer is not trusted: keep working with this version
             }
         }
 

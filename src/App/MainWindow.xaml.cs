@@ -150,7 +150,9 @@ namespace ZenveFen
             if (_bannerIndex < 0 || _bannerIndex >= _banners.Count) return;
             var banner = _banners[_bannerIndex];
             BannerStore.RecordClick(banner.Id);
-            Open(banner.TargetUrl);
+            // Banners come from the web: open only web addresses, never a local file or program.
+            if (Uri.TryCreate(banner.TargetUrl, UriKind.Absolute, out var target) && (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps))
+                Open(target.AbsoluteUri);
         }
     }
 }

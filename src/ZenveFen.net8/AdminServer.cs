@@ -75,6 +75,13 @@ namespace ZenveFen
             return !string.IsNullOrWhiteSpace(key) && key == AdminSecretKey;
         }
 
+        // Browsers name the page that sends a request; only the voice studio served here may type or copy.
+        private static bool IsOwnPageOrNoBrowser(HttpListenerRequest req)
+        {
+            var origin = req.Headers["Origin"];
+            return origin == null || origin == $"http://localhost:{Port}";
+        }
+
         private static async Task HandleRequest(HttpListenerContext ctx)
         {
             var req = ctx.Request;
@@ -133,6 +140,12 @@ namespace ZenveFen
                 }
 
                 // 1.9 Voice control endpoints used by Voice Engine HTML
+                if (path.StartsWith("/api/voice/") && !IsOwnPageOrNoBrowser(req))
+                {
+                    res.StatusCode = 403;
+                    SendJson(res, new { success = false, message = "Forbidden: only the voice studio page may use this." });
+                    return;
+                }
                 if (path == "/api/voice/inject" && method == "POST")
                 {
                     await HandleVoiceInject(req, res);

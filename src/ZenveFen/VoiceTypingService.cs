@@ -101,7 +101,8 @@ public static class VoiceTypingService
         try
         {
             string output = ConvertForLayout(text, layout);
-            if (!OpenClipboard(IntPtr.Zero)) return false;
+            // With no owner window, EmptyClipboard leaves the clipboard ownerless and SetClipboardData fails.
+            if (!OpenClipboard(Process.GetCurrentProcess().MainWindowHandle)) return false;
             try
             {
                 EmptyClipboard();

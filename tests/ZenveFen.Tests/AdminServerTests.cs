@@ -70,10 +70,23 @@ public class AdminServerTests
     {
         foreach (var path in new[] { "api/voice/inject", "api/voice/copy" })
         {
-            var res = await Http.PostAsync(path, Json(new { text = " ", layout = "dtp" }));
+            var req = new HttpRequestMessage(HttpMethod.Post, path) { Content = Json(new { text = " ", layout = "dtp" }) };
+            req.Headers.Add("Origin", $"http://localhost:{AdminServer.Port}"); // the voice studio page
+            var res = await Http.SendAsync(req);
             Assert.Equal(HttpStatusCode.OK, res.StatusCode);
             using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
             Assert.False(doc.RootElement.GetProperty("success").GetBoolean());
+        }
+    }
+
+    [Fact]
+    public async Task VoiceEndpointsRefusePagesOfOtherSites()
+    {
+        foreach (var path in new[] { "api/voice/inject", "api/voice/copy", "api/voice/topmost" })
+        {
+            var req = new HttpRequestMessage(HttpMethod.Post, path) { Content = Json(new { text = "అమ్మ", layout = "dtp" }) };
+            req.Headers.Add("Origin", "http://other.example");
+            Assert.Equal(HttpStatusCode.Forbidden, (await Http.SendAsync(req)).StatusCode);
         }
     }
 }

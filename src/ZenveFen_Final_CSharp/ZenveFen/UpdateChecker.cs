@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace ZenveFen
@@ -14,7 +15,7 @@ namespace ZenveFen
 
     /// <summary>
     /// Finds out from the update feed at {LicenseManager.ApiBaseUrl}/api/update/latest whether a
-    /// newer ZenveFen exists, downloads its installer and starts it.
+    /// newer ZenveFen exists, downloads its installer and starts it once its signature is trusted.
     /// </summary>
     public static class UpdateChecker
     {
@@ -76,10 +77,51 @@ namespace ZenveFen
             return path;
         }
 
+        /// <summary>Starts the installer only when it carries an Authenticode signature that Windows trusts.</summary>
         public static void StartInstallerAndExit(string installerPath)
         {
+            if (!HasTrustedSignature(installerPath))
+            {
+                File.Delete(installerPath);
+                throw new InvalidOperationException("The downloaded installer is not signed by a trusted publisher; it was not started.");
+            }
             Process.Start(new ProcessStartInfo { FileName = installerPath, UseShellExecute = true });
             Environment.Exit(0);
+        }
+
+        private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+        private const uint WTD_UI_NONE = 2, WTD_CHOICE_FILE = 1;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustFileInfo { public uint cbStruct; public IntPtr pcwszFilePath, hFile, pgKnownSubject; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public uint cbStruct; public IntPtr pPolicyCallbackData, pSIPClientData;
+            public uint dwUIChoice, fdwRevocationChecks, dwUnionChoice; public IntPtr pFile;
+            public uint dwStateAction; public IntPtr hWVTStateData, pwszURLReference;
+            public uint dwProvFlags, dwUIContext; public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+        private static bool HasTrustedSignature(string path)
+        {
+            var file = new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = Marshal.StringToHGlobalUni(path) };
+            IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+            try
+            {
+                Marshal.StructureToPtr(file, pFile, false);
+                var data = new WinTrustData { cbStruct = (uint)Marshal.SizeOf<WinTrustData>(), dwUIChoice = WTD_UI_NONE, dwUnionChoice = WTD_CHOICE_FILE, pFile = pFile };
+                return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pFile);
+                Marshal.FreeHGlobal(file.pcwszFilePath);
+            }
         }
     }
 }
