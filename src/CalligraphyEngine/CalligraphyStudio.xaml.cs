@@ -67,7 +67,7 @@ public partial class CalligraphyStudio : Window
 
     private async Task<string?> GetCanvasDataUrl()
     {
-        if (!_webReady) return null;
+        if (!_webReady) throw new InvalidOperationException("The canvas is still loading. Try again in a moment.");
         var result = await WebCanvas.CoreWebView2.ExecuteScriptAsync("getCanvasDataURL()");
         if (result.StartsWith("\""))
             result = JsonSerializer.Deserialize<string>(result)!;
@@ -192,7 +192,7 @@ public partial class CalligraphyStudio : Window
             System.Windows.Clipboard.SetDataObject(dataObj, true);
 
             // ─── Check if Photoshop is already running ───
-            var psProcess = Process.GetProcessesByName("Photoshop").FirstOrDefault();
+            using var psProcess = Process.GetProcessesByName("Photoshop").FirstOrDefault();
             if (psProcess != null && psProcess.MainWindowHandle != IntPtr.Zero)
             {
                 // Photoshop is already open — bring it to foreground
@@ -231,7 +231,7 @@ public partial class CalligraphyStudio : Window
                 FileName = psExe,
                 Arguments = $"\"{tmpPath}\"",
                 UseShellExecute = true
-            });
+            })?.Dispose();
 
             if (StatusLabel != null)
                 StatusLabel.Text = "🚀 Opened in Photoshop!";

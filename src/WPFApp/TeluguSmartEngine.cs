@@ -141,6 +141,8 @@ namespace ZenveFen
         private static void ApplyDefaultFallback()
         {
             // Minimal runtime guardrails (no giant in-code library)
+            IsLoadedFromJson = false;
+            LoadedJsonPath = string.Empty;
             PhraseExceptions.Clear();
             WordExceptions.Clear();
             SpecialSequences = Array.Empty<(string, string)>();

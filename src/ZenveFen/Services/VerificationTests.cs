@@ -757,6 +757,10 @@ public static class VerificationTests
             {
                 passed++; Log("  [OK] SuggestionWindow.IsPointInside correctly ignores clicks when hidden");
             }
+            else
+            {
+                failed++; Log("  [FAIL] SuggestionWindow.IsPointInside reports a point inside while hidden");
+            }
 
             // ------------------------------------------------------------------
             // FLOW LAYOUT & Z KEY & JNYAANI TESTS
