@@ -33,9 +33,8 @@ public sealed class ApexTypingEngine : ITeluguTypingEngine
 
     public TypingResult ProcessKey(char key, bool shift)
     {
-        bool isShiftDown = shift;
         // 1) H = conjunct link key / Shift+H = virama
-        if (IsLinkKey(key, isShiftDown))
+        if (IsLinkKey(key, shift))
         {
             if (_hasActiveCluster && IsConsonant(_cluster.BaseConsonant))
             {
@@ -46,7 +45,7 @@ public sealed class ApexTypingEngine : ITeluguTypingEngine
             return TypingResult.None;
         }
 
-        if (isShiftDown && (key is 'h' or 'H'))
+        if (shift && (key is 'h' or 'H'))
         {
             if (_hasActiveCluster && IsConsonant(_cluster.BaseConsonant))
             {
@@ -60,7 +59,7 @@ public sealed class ApexTypingEngine : ITeluguTypingEngine
         }
 
         // 2) Pure sign keys
-        string? sign = GetSign(key, isShiftDown);
+        string? sign = GetSign(key, shift);
         if (sign != null)
         {
             _pendingLink = false;
@@ -76,7 +75,7 @@ public sealed class ApexTypingEngine : ITeluguTypingEngine
         }
 
         // 3) Consonants
-        string? consonant = GetConsonant(key, isShiftDown);
+        string? consonant = GetConsonant(key, shift);
         if (consonant != null)
         {
             if (_pendingLink && _hasActiveCluster && IsConsonant(_cluster.BaseConsonant))
@@ -97,7 +96,7 @@ public sealed class ApexTypingEngine : ITeluguTypingEngine
         // 4) Matras / dependent vowels apply only after base consonant
         if (_hasActiveCluster && IsConsonant(_cluster.BaseConsonant))
         {
-            string? matra = GetDependentVowelSign(key, isShiftDown);
+            string? matra = GetDependentVowelSign(key, shift);
             if (matra != null)
             {
                 _pendingLink = false;
@@ -107,7 +106,7 @@ public sealed class ApexTypingEngine : ITeluguTypingEngine
         }
 
         // 5) Independent vowel
-        string? indepVowel = GetIndependentVowel(key, isShiftDown);
+        string? indepVowel = GetIndependentVowel(key, shift);
         if (indepVowel != null)
         {
             _pendingLink = false;
@@ -153,7 +152,7 @@ public sealed class ApexTypingEngine : ITeluguTypingEngine
         if (string.IsNullOrEmpty(unicode)) return false;
         char c = unicode[0];
         // KA..HA, RRA, plus vanguna like క్ష are treated as consonant blocks.
-        return (c >= 3093 && c <= 3129) || c == 3121;
+        return (c >= '\u0C15' && c <= '\u0C39') || c == '\u0C31';
     }
 
     private static string? GetConsonant(char key, bool isShiftDown)
