@@ -118,28 +118,28 @@ namespace ZenveFen
                     }
                 }
 
-                // 1. Serve HTML Admin Dashboard UI
+                // Serve HTML Admin Dashboard UI
                 if ((path == "/" || path == "/admin") && (method == "GET" || method == "HEAD"))
                 {
                     await ServeDashboardHtml(res, method);
                     return;
                 }
 
-                // 1.5 Serve Voice Engine dedicated dashboard UI
+                // Serve Voice Engine dedicated dashboard UI
                 if (path == "/voice" && (method == "GET" || method == "HEAD"))
                 {
                     await ServeVoiceEngineHtml(res, method);
                     return;
                 }
 
-                // 1.8 Serve runtime assets (for dashboard reliability; avoid passive 404s)
+                // Serve runtime assets (for dashboard reliability; avoid passive 404s)
                 if ((path == "/favicon.ico" || path == "/app.ico" || path == "/app_emblem.png") && (method == "GET" || method == "HEAD"))
                 {
                     await ServeAssetFile(res, method, path);
                     return;
                 }
 
-                // 1.9 Voice control endpoints used by Voice Engine HTML
+                // Voice control endpoints used by Voice Engine HTML
                 if (path.StartsWith("/api/voice/") && !IsOwnPageOrNoBrowser(req))
                 {
                     res.StatusCode = 403;
@@ -162,21 +162,21 @@ namespace ZenveFen
                     return;
                 }
 
-                // 2. API: GET /api/banners - List all banners
+                // API: GET /api/banners - List all banners
                 if (path == "/api/banners" && method == "GET")
                 {
                     await HandleGetBanners(res);
                     return;
                 }
 
-                // 3. API: POST /api/banners - Create a new banner
+                // API: POST /api/banners - Create a new banner
                 if (path == "/api/banners" && method == "POST")
                 {
                     await HandleAddBanner(req, res);
                     return;
                 }
 
-                // 4. API: PUT /api/banners/{id} - Update banner
+                // API: PUT /api/banners/{id} - Update banner
                 if (path.StartsWith("/api/banners/") && method == "PUT")
                 {
                     string id = path["/api/banners/".Length..];
@@ -184,7 +184,7 @@ namespace ZenveFen
                     return;
                 }
 
-                // 5. API: DELETE /api/banners/{id} - Delete banner
+                // API: DELETE /api/banners/{id} - Delete banner
                 if (path.StartsWith("/api/banners/") && method == "DELETE")
                 {
                     string id = path["/api/banners/".Length..];
@@ -192,7 +192,7 @@ namespace ZenveFen
                     return;
                 }
 
-                // 5.5. API: POST /api/analytics/impression/{id} - Record banner impression
+                // API: POST /api/analytics/impression/{id} - Record banner impression
                 if (path.StartsWith("/api/analytics/impression/") && method == "POST")
                 {
                     string id = path["/api/analytics/impression/".Length..];
@@ -201,7 +201,7 @@ namespace ZenveFen
                     return;
                 }
 
-                // 5.6. API: POST /api/analytics/click/{id} - Record banner click
+                // API: POST /api/analytics/click/{id} - Record banner click
                 if (path.StartsWith("/api/analytics/click/") && method == "POST")
                 {
                     string id = path["/api/analytics/click/".Length..];
@@ -210,14 +210,14 @@ namespace ZenveFen
                     return;
                 }
 
-                // 6. API: POST /api/settings/interval - Save Carousel Interval
+                // API: POST /api/settings/interval - Save Carousel Interval
                 if (path == "/api/settings/interval" && method == "POST")
                 {
                     await HandleSetInterval(req, res);
                     return;
                 }
 
-                // 7. API: POST /api/system/broadcast - Save Broadcast Alert
+                // API: POST /api/system/broadcast - Save Broadcast Alert
                 if (path == "/api/system/broadcast" && method == "POST")
                 {
                     await HandleSetBroadcast(req, res);
