@@ -372,7 +372,7 @@ public static class VerificationTests
                 string prefix = roman1.Substring(0, k);
                 var suggestions = SuggestionEngine.GetSuggestions(prefix, 8);
                 if (suggestions.Count > 0) { passed++; } else { failed++; }
-                string suggStr = string.Join(", ", suggestions.Select(s => s.Item2));
+                string suggStr = string.Join(", ", suggestions.Select(s => s.Telugu));
                 Log($"  Prefix '{prefix}' ({k}/{roman1.Length}) -> {suggestions.Count} suggestions: [{suggStr}]");
             }
             string roman2 = "sateesh";
@@ -381,7 +381,7 @@ public static class VerificationTests
                 string prefix = roman2.Substring(0, k);
                 var suggestions = SuggestionEngine.GetSuggestions(prefix, 8);
                 if (suggestions.Count > 0) { passed++; } else { failed++; }
-                string suggStr = string.Join(", ", suggestions.Select(s => s.Item2));
+                string suggStr = string.Join(", ", suggestions.Select(s => s.Telugu));
                 Log($"  Prefix '{prefix}' ({k}/{roman2.Length}) -> {suggestions.Count} suggestions: [{suggStr}]");
             }
 
@@ -624,15 +624,15 @@ public static class VerificationTests
                 failed++;
             }
 
-            bool vToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey((uint)'V');
-            bool gToolsIsTool = !KeyboardHook.IsPhotoshopNonTextToolKey((uint)'T');
-            bool bToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey((uint)'B');
-            bool mToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey((uint)'M');
-            bool hToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey((uint)'H');
-            bool zToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey((uint)'Z');
-            bool spaceIsTool = !KeyboardHook.IsPhotoshopNonTextToolKey((uint)' ');
+            bool vToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey('V');
+            bool tIsTypeTool = !KeyboardHook.IsPhotoshopNonTextToolKey('T');
+            bool bToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey('B');
+            bool mToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey('M');
+            bool hToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey('H');
+            bool zToolsIsTool = KeyboardHook.IsPhotoshopNonTextToolKey('Z');
+            bool spaceIsNotTool = !KeyboardHook.IsPhotoshopNonTextToolKey(' ');
 
-            if (gToolsIsTool && vToolsIsTool && bToolsIsTool && mToolsIsTool && hToolsIsTool && zToolsIsTool && spaceIsTool)
+            if (tIsTypeTool && vToolsIsTool && bToolsIsTool && mToolsIsTool && hToolsIsTool && zToolsIsTool && spaceIsNotTool)
             {
                 Log("  [OK] Photoshop tool keys correctly distinguished (T=Type, V/B/M/H/Z=Non-Text tools).");
                 passed++;
@@ -983,7 +983,6 @@ public static class VerificationTests
                 !string.IsNullOrEmpty(rGoogle.TextToSend) &&
                 google.CurrentBuffer == "k";
 
-            string googleLegacyChar = Telugu7Encoder.Convert("క");
             bool googleCandidateOk = google.TryApplyCandidates("k", google.Revision, new[] { "క", "ఖ" }, true, out var rCandidates);
             bool puaSpaceOk = TeluguPreviewBridge.ToPua(" ") == "\uF020";
 
@@ -1238,7 +1237,7 @@ public static class VerificationTests
         void ExpectMobile(string input, string expected)
         {
             var suggestions = SuggestionEngine.GetSuggestions(input, 1);
-            string actual = suggestions.Count > 0 ? suggestions[0].Item2 : "";
+            string actual = suggestions.Count > 0 ? suggestions[0].Telugu : "";
             if (actual == expected)
             {
                 Log($"  [OK] Mobile: '{input}' -> '{actual}'");
@@ -1274,7 +1273,7 @@ public static class VerificationTests
                 }
 
                 var suggestions = SuggestionEngine.GetSuggestions(smartEngine.CurrentBuffer, 1);
-                string selectedWord = suggestions.Count > 0 ? suggestions[0].Item2 : "";
+                string selectedWord = suggestions.Count > 0 ? suggestions[0].Telugu : "";
                 var selRes = smartEngine.SelectWord(selectedWord);
                 if (selRes.Backspaces > 0)
                 {
