@@ -128,7 +128,7 @@ namespace ZenveFen
                 Vowels = vowel.OrderByDescending(v => v.Roman.Length).ToArray();
 
                 IsLoadedFromJson = true;
-                LoadedJsonPath = jsonPath!;
+                LoadedJsonPath = jsonPath;
                 return true;
             }
             catch
